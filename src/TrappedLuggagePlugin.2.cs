@@ -319,7 +319,7 @@ namespace TrappedLuggage
                     // The fog burst plays at once. Only the ball waits for its spawn delay inside
                     // the coroutine.
                     if (S(ghostBurstParticles))
-                        BurstSceneVfx(new[] { "ghosts" }, origin + Vector3.up * 0.35f, 10f, "Fog ghosts", loop: true);
+                        BurstSceneVfx(new[] { "ghosts" }, origin + Vector3.up * 0.35f, 10f, "Fog ghosts", pinToSpawnPos: true);
                     StartCoroutine(SpawnGhostBallDelayed(origin, opener));
                 }),
                 new TrapRoll(spiders, "SPIDERS", () => SpawnSpiders(origin, opener)),

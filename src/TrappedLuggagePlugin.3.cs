@@ -568,7 +568,7 @@ namespace TrappedLuggage
             }
 
             ArmCondor(go, opener, origin);
-            BroadcastCloneIfLocal(go, TrapType.Condor, p, Quaternion.identity, opener, origin.x, origin.y, origin.z);
+            BroadcastCloneIfLocal(go, KindCondor, p, Quaternion.identity, opener, origin.x, origin.y, origin.z);
         }
 
         void ArmCondor(GameObject go, Character opener, Vector3 nestOrigin)

@@ -119,7 +119,7 @@ namespace TrappedLuggage
             int spawned = 0;
             for (int i = 0; i < n; i++)
             {
-                Vector3 pos = SpreadAround(origin + Vector3.up * 2f, i, n, spread: 2f);
+                Vector3 pos = SpreadAround(origin + Vector3.up * 2f, i, n, spacing: 2f);
                 GameObject go = TryInstantiate("tornado", new string[] { "Tornado" }, pos, Quaternion.identity);
                 if (go == null) continue;
                 var pv = go.GetComponent<PhotonView>();
@@ -486,7 +486,7 @@ namespace TrappedLuggage
             Vector3 feet = SnapToGround(GetFeetPosition(opener, origin));
             for (int i = 0; i < n; i++)
             {
-                Vector3 pos = SpreadAround(feet, i, n, spread: 2f);
+                Vector3 pos = SpreadAround(feet, i, n, spacing: 2f);
                 GameObject go = TrySpawnMapProp<VenusFlyTrap>("flytrap", new string[] { "VenusFlyTrap", "VenusFlytrap", "FlyTrap" }, pos, Quaternion.identity);
                 if (go == null) continue;
                 anySpawned = true;
@@ -535,7 +535,7 @@ namespace TrappedLuggage
             Vector3 feet = GetFeetPosition(opener, origin);
             for (int i = 0; i < n; i++)
             {
-                Vector3 pos = SpreadAround(feet, i, n, spread: 2f);
+                Vector3 pos = SpreadAround(feet, i, n, spacing: 2f);
                 GameObject go = TrySpawnMapProp<SpikeTrap>("spiketrap", new string[] { "SpikeTrap" }, pos, Quaternion.identity);
                 if (go == null) go = Object.Instantiate(template.gameObject, pos, Quaternion.identity);
                 ArmSpikeTrap(go, pos);

@@ -30,7 +30,7 @@ namespace TrappedLuggage
                 Vector3 p = SpreadAround(feet, i, count, 2f);
                 GameObject? go = CloneHazardAt(tpl, p, Quaternion.identity, "FlashPlant", 8f);
                 if (go == null) continue;
-                FireHazardFx(go, flash: true);
+                FireHazardFx(go, explodeAoe: true);
                 BroadcastCloneIfLocal(go, 8, p, Quaternion.identity, opener, 8f);
                 spawned++;
             }
@@ -56,7 +56,7 @@ namespace TrappedLuggage
                 GameObject? go = CloneHazardAt(tpl, p, Quaternion.identity, "Geyser", 0f);
                 if (go == null) continue;
                 ApplyGeyserTuning(go);
-                FireHazardFx(go, flash: false);
+                FireHazardFx(go, explodeAoe: false);
                 BroadcastCloneIfLocal(go, 9, p, Quaternion.identity, opener);
                 spawned++;
             }
@@ -144,7 +144,7 @@ namespace TrappedLuggage
             erupter.name = "Eruption_TrappedLuggage";
             StripPhotonViews(erupter);
             erupter.SetActive(true);
-            FireHazardFx(erupter, flash: false);
+            FireHazardFx(erupter, explodeAoe: false);
             ApplyEruptionTiming(erupter, speed, skip);
             Log($"Eruption: local instantiate '{erupter.name}' at {Fmt(erupter.transform.position)}");
         }
@@ -313,20 +313,20 @@ namespace TrappedLuggage
                 case 7:
                 {
                     GameObject? urchin = CloneHazardAt(GetHazardTemplate((RunSettings.SETTINGTYPE)1100, new[] { "Urchin" }), pos, rot, "Urchin", extra0 > 0f ? extra0 : 45f);
-                    FireHazardFx(urchin, flash: false);
+                    FireHazardFx(urchin, explodeAoe: false);
                     break;
                 }
                 case 8:
                 {
                     GameObject? flash = CloneHazardAt(FindFlashPlantTemplate(), pos, rot, "FlashPlant", extra0 > 0f ? extra0 : 8f);
-                    FireHazardFx(flash, flash: true);
+                    FireHazardFx(flash, explodeAoe: true);
                     break;
                 }
                 case 9:
                 {
                     GameObject? geyser = CloneHazardAt(GetHazardTemplate((RunSettings.SETTINGTYPE)2000, new[] { "Geyser" }), pos, rot, "Geyser", 0f);
                     ApplyGeyserTuning(geyser);
-                    FireHazardFx(geyser, flash: false);
+                    FireHazardFx(geyser, explodeAoe: false);
                     break;
                 }
                 case 10:
@@ -342,10 +342,10 @@ namespace TrappedLuggage
                     SpawnLocalEruption(pos, Mathf.Max(1f, extra0), Mathf.Max(1f, extra1));
                     break;
                 case 14:
-                    BurstSceneVfx(new[] { "ghosts" }, pos, extra0 > 0f ? extra0 : 10f, "Fog ghosts", monsterTracker: true);
+                    BurstSceneVfx(new[] { "ghosts" }, pos, extra0 > 0f ? extra0 : 10f, "Fog ghosts", pinToSpawnPos: true);
                     break;
                 case 15:
-                    BurstSceneVfx(new[] { "Raven Particles" }, pos, extra0 > 0f ? extra0 : 8f, "Raven particles", monsterTracker: false);
+                    BurstSceneVfx(new[] { "Raven Particles" }, pos, extra0 > 0f ? extra0 : 8f, "Raven particles", pinToSpawnPos: false);
                     break;
                 case 16:
                     ApplyTrickLuggageAt(FindLuggageNear(pos), pos);
