@@ -89,12 +89,11 @@ static void Show()
         }
     }
     Console.WriteLine("  (" + protos + " cached templates)");
-    Character me = Character.localCharacter;
-    if (me != null)
+    foreach (Character c in Character.AllCharacters.Where(c => c != null && !c.isBot))
     {
-        CharacterAfflictions a = me.refs.afflictions;
+        CharacterAfflictions a = c.refs.afflictions;
         string statuses = string.Join(", ", Enum.GetValues<CharacterAfflictions.STATUSTYPE>().Where(s => a.GetCurrentStatus(s) > 0f).Select(s => s + "=" + a.GetCurrentStatus(s).ToString("0.###")));
-        Console.WriteLine("  local character '" + me.characterName + "' at " + me.transform.position + ": statuses [" + statuses + "] thorns=" + a.thornCount + " arrows=" + a.arrows.Count);
+        Console.WriteLine("  " + (c.IsLocal ? "local" : "remote") + " character '" + c.characterName + "' view=" + (c.view != null ? c.view.ViewID : 0) + " at " + c.transform.position + ": statuses [" + statuses + "] thorns=" + a.thornCount + " arrows=" + a.arrows.Count);
     }
     if (ModRosterMenu.IsOpen)
         foreach (TextMeshProUGUI text in Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None)) Console.WriteLine("  roster:\n    " + text.text.Replace("\n", "\n    "));
