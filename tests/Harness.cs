@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using BepInEx.Bootstrap;
 using Photon.Pun;
@@ -38,6 +39,10 @@ public sealed class Session : IDisposable
     public Session(IDictionary<string, string> settings = null, bool load = true, int seed = 1)
     {
         Console.SetOut(_log);
+        // The mod's static id sets outlive a session while the stand-in restarts instance and
+        // view ids: each session starts without them.
+        foreach (FieldInfo f in typeof(TrappedLuggagePlugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(HashSet<int>)))
+            ((HashSet<int>)f.GetValue(null)).Clear();
         EngineLoop.Reset();
         PhotonStandIn.Reset();
         UnityEngine.Random.InitState(seed);
