@@ -22,12 +22,6 @@ public partial class Luggage : MonoBehaviourPun
 
     public SpawnPool GetSpawnPool() => spawnPool;
 
-    // A character opens the bag: everyone opens it, and loot spawns.
-    public void Interact()
-    {
-        if (state == LuggageState.Closed) Game.Rpc(photonView, this, nameof(OpenLuggageRPC), true);
-    }
-
     [PunRPC]
     public void OpenLuggageRPC(bool spawnItems)
     {
@@ -85,7 +79,6 @@ public partial class StatusField : MonoBehaviour
 [Serializable]
 public partial class SFX_Instance
 {
-    public string clipName;
     public int playCount;
     public Vector3 lastPosition;
 

@@ -116,7 +116,6 @@ namespace UnityEngine
         public static float time => (float)(inFixed ? fixedTimeD : timeD);
         public static float deltaTime => inFixed ? fixedDeltaTime : delta;
         public static float unscaledTime => (float)unscaledD;
-        public static float fixedTime => (float)fixedTimeD;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
@@ -136,7 +135,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => EngineLoop.Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => EngineLoop.Held.Contains(key) && !EngineLoop.WasHeld.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !EngineLoop.Held.Contains(key) && EngineLoop.WasHeld.Contains(key);
     }
 
     public static class Debug
@@ -204,7 +202,5 @@ namespace UnityEngine
     {
         internal bool done;
         public bool isDone => done;
-        public float progress => done ? 1f : allowSceneActivation ? 0f : 0.9f;
-        public bool allowSceneActivation { get; set; } = true;
     }
 }

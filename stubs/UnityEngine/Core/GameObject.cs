@@ -146,7 +146,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb && mb.awoken && !destroyed) mb.Sync(go.On, false);
             }
         }
-        public bool isActiveAndEnabled => enabledF && go is not null && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -89,7 +89,7 @@ namespace UnityEngine.SceneManagement
 
         internal static void RunPending()
         {
-            while (pending.Count > 0 && pending[0].frame < Time.frameCount && pending[0].op.allowSceneActivation) {
+            while (pending.Count > 0 && pending[0].frame < Time.frameCount) {
                 var p = pending[0];
                 pending.RemoveAt(0);
                 var b = builds[p.index];

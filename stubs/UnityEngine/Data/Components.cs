@@ -32,14 +32,6 @@ namespace UnityEngine
         public bool allowHDR = true, allowMSAA = true, useOcclusionCulling = true;
     }
 
-    public struct AnimatorStateInfo
-    {
-        readonly string name;
-        public readonly float normalizedTime;
-        internal AnimatorStateInfo(string name, float normalizedTime) { this.name = name; this.normalizedTime = normalizedTime; }
-        public bool IsName(string name) => this.name == name;
-    }
-
     // Records the state each layer plays and the bool parameters; states carry no clips here, so each lasts one second.
     public class Animator : Behaviour
     {
@@ -48,7 +40,6 @@ namespace UnityEngine
         public float speed = 1f;
 
         public void SetBool(string name, bool value) { bools.RemoveAll(b => b.name == name); bools.Add((name, value)); }
-        public bool GetBool(string name) => bools.Exists(b => b.name == name && b.value);
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
@@ -59,26 +50,17 @@ namespace UnityEngine
         }
 
         public void Update(float deltaTime) { for (int l = 0; l < layers.Count; l++) layers[l] = (layers[l].name, layers[l].time + deltaTime * speed); }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
-            layerIndex < layers.Count ? new AnimatorStateInfo(layers[layerIndex].name, layers[layerIndex].time) : default;
     }
-
-    public class AnimationClip : Object { }
 
     [Serializable]
     public class AnimationState
     {
-        public string name;
-        public AnimationClip clip;
         public float speed = 1f, time;
     }
 
     public class Animation : Behaviour, IEnumerable
     {
         readonly List<AnimationState> states = new List<AnimationState>();
-        public void AddClip(AnimationClip clip, string newName) => states.Add(new AnimationState { name = newName, clip = clip });
-        public AnimationState this[string name] => states.Find(s => s.name == name);
         public IEnumerator GetEnumerator() => states.GetEnumerator();
     }
 }
