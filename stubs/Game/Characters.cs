@@ -175,6 +175,13 @@ internal static class Game
         else target.GetType().GetMethod(method).Invoke(target, args);
     }
 
+    // A spawn whose life ran out goes: locally, or over the network by its owner.
+    internal static void Expire(PhotonView view, GameObject go)
+    {
+        if (!Networked(view)) UnityEngine.Object.Destroy(go);
+        else if (view.IsMine) PhotonNetwork.Destroy(go);
+    }
+
     internal static Vector3 StepTowards(Vector3 from, Vector3 to, float step)
     {
         Vector3 d = to - from;

@@ -36,8 +36,7 @@ public partial class Tornado : MonoBehaviour
         lifeTime -= Time.deltaTime;
         if (lifeTime <= 0f)
         {
-            if (!Game.Networked(view)) Destroy(gameObject);
-            else if (view.IsMine) PhotonNetwork.Destroy(gameObject);
+            Game.Expire(view, gameObject);
             return;
         }
         if (target != null)

@@ -137,8 +137,7 @@ public partial class MushroomZombie : MonoBehaviour
         lifetime -= Time.deltaTime;
         if (lifetime <= 0f)
         {
-            if (!Game.Networked(view)) Destroy(gameObject);
-            else if (view.IsMine) PhotonNetwork.Destroy(gameObject);
+            Game.Expire(view, gameObject);
             return;
         }
         if (state == State.Sleeping && Character.GetNearest(transform.position, wakeDistance) != null) WakeUpFromSleep();
