@@ -105,7 +105,7 @@ public class ClientTests
     [InlineData("GhostBall", 18, "ghostball_TrappedLuggage", null)]
     [InlineData("ArrowTraps", 19, null, S.Injury)]
     [InlineData("Thorns", 20, null, S.Thorns)]
-    public void ClientRebuildsEachCloneKindFromTheHostsEvent(string prefix, int kind, string clone, S? status)
+    public void ClientRebuildsEachCloneKindFromTheHostsEvent(string prefix, int kind, string? clone, S? status)
     {
         var lines = HostSends(Session.OnlyTrap(prefix)).Where(l => l.Contains($" b3 b{kind} ")).ToList();
         Assert.NotEmpty(lines);

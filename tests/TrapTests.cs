@@ -40,7 +40,7 @@ public class TrapTests
     [InlineData("FlashPlant", 0.5f, null)]
     [InlineData("Geysers", 0.5f, "AllClients.Geysers_KnockbackMultiplier=2")]
     [InlineData("Eruptions", 0.5f, null)]
-    public void EachTrapDoesWhatItsSpawnMethodSetsOut(string trap, float seconds, string setting)
+    public void EachTrapDoesWhatItsSpawnMethodSetsOut(string trap, float seconds, string? setting)
     {
         var cfg = Session.OnlyTrap(trap);
         if (setting != null) cfg[setting.Split('=')[0]] = setting.Split('=')[1];
