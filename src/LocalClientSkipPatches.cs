@@ -76,8 +76,7 @@ public static class VenusFlyTrap_OnCollide_Local_Patch
 
         // Already caught: a repeat bite targets the victim's own view and is
         // silently dropped by Photon (GetLocalActor null) -> head freezes.
-        if (character.refs?.afflictions != null
-            && character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) > 0.001f)
+        if (__instance._isMunching)
             return false;
 
         // RPC_BitePlayer needs a PhotonView. If neither lookup finds one there is no bite.

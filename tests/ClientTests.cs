@@ -239,7 +239,7 @@ public class ClientTests
         Assert.Equal(opens, ModRosterMenu.IsOpen);
     }
 
-    // Job 12: a local flytrap clone bites only this client's own player, drags and chews it, and lets go when the web wears off.
+    // Job 12: a local flytrap clone bites only this client's own player, even one already hurt, drags and chews it, and lets go when the web wears off.
     [Fact]
     public void LocalFlytrapBitesOnlyTheLocalPlayerThenLetsGo()
     {
@@ -247,6 +247,7 @@ public class ClientTests
         using var c = ClientGets(lines, 0.5f, () => { Me.transform.position = new Vector3(0f, 0f, -20f); Char("Host").transform.position = Vector3.zero; });
         VenusFlyTrap trap = One<VenusFlyTrap>();
         Assert.Null(trap._targetPlayer);
+        Me.refs.afflictions.AdjustStatus(S.Injury, 0.2f);
         Me.transform.position = Vector3.zero;
         EngineLoop.Run(0.5f);
         Assert.Same(Me, trap._targetPlayer);
