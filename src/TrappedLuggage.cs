@@ -411,7 +411,7 @@ public partial class TrappedLuggagePlugin : BaseUnityPlugin, IOnEventCallback, I
         // Only the originating client broadcasts, so clones applied from the network are never
         // sent on again.
         if (!_applyingRemoteClone && opened != null) {
-            BroadcastCloneTrap(16, opened.transform.position, opened.transform.rotation, 0, 0f, 0f, 0f);
+            BroadcastCloneTrap(KindTrickLuggage, opened.transform.position, opened.transform.rotation, 0, 0f, 0f, 0f);
         }
     }
 

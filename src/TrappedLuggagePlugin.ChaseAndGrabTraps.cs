@@ -255,7 +255,7 @@ namespace TrappedLuggage
             if (string.IsNullOrEmpty(_resolvedGhostPrefab) && _prefabCache.TryGetValue("ghostball", out string foundGhost) && !string.IsNullOrEmpty(foundGhost))
                 _resolvedGhostPrefab = foundGhost;
             ArmGhostBall(go, opener, spawnPos, face);
-            BroadcastCloneIfLocal(go, 18, spawnPos, face, opener, 0f, 0f, 0f);
+            BroadcastCloneIfLocal(go, KindGhostBall, spawnPos, face, opener, 0f, 0f, 0f);
         }
 
         private void ArmGhostBall(GameObject go, Character opener, Vector3 spawnPos, Quaternion face)
@@ -383,7 +383,7 @@ namespace TrappedLuggage
             }
 
             ArmSpider(go, opener);
-            BroadcastCloneIfLocal(go, 1, pos, Quaternion.identity, opener, 0f, 0f, 0f);
+            BroadcastCloneIfLocal(go, KindSpider, pos, Quaternion.identity, opener, 0f, 0f, 0f);
             Log("Spawned 1 spider above opener.");
         }
 
@@ -491,7 +491,7 @@ namespace TrappedLuggage
                 if (go == null) continue;
                 anySpawned = true;
                 PlaceFlytrap(go, pos);
-                BroadcastCloneIfLocal(go, 2, pos, Quaternion.identity, opener, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindFlytrap, pos, Quaternion.identity, opener, 0f, 0f, 0f);
                 Log($"Flytrap[{i + 1}/{n}]: '{go.name}' at feet {Fmt(pos)}");
             }
 
@@ -539,7 +539,7 @@ namespace TrappedLuggage
                 GameObject go = TrySpawnMapProp<SpikeTrap>("spiketrap", new string[] { "SpikeTrap" }, pos, Quaternion.identity);
                 if (go == null) go = Object.Instantiate(template.gameObject, pos, Quaternion.identity);
                 ArmSpikeTrap(go, pos);
-                BroadcastCloneIfLocal(go, 5, pos, Quaternion.identity, opener, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindSpike, pos, Quaternion.identity, opener, 0f, 0f, 0f);
             }
             Log($"Spawned {n} spike trap(s) at feet {feet} (stationary).");
         }
@@ -643,7 +643,7 @@ namespace TrappedLuggage
             ApplyThornsOnOwner(opener, thorns);
             // Only a positive thorn count is shared with other clients.
             if (thorns > 0)
-                BroadcastCloneTrap(20, origin, Quaternion.identity, ViewIdOf(opener), thorns, 0f, 0f);
+                BroadcastCloneTrap(KindThornsStatus, origin, Quaternion.identity, ViewIdOf(opener), thorns, 0f, 0f);
 
             if (!S<bool>(thornsSpawnCactusBalls)) return;
             int n = UnityEngine.Random.Range(S<int>(cactusBallCountMin), S<int>(cactusBallCountMax) + 1);

@@ -196,7 +196,7 @@ namespace TrappedLuggage
             if (ItemDatabase.TryGetItem("Dynamite", out item) && item != null)
             {
             }
-            else if (ItemDatabase.TryGetItem((ushort)106, out item) && item != null)
+            else if (ItemDatabase.TryGetItem(FallbackDynamiteID, out item) && item != null)
             {
             }
             else

@@ -205,9 +205,9 @@ namespace TrappedLuggage
         private int SpawnMushroomClouds(GameObject template, Vector3 origin, int count, string label)
         {
             int spawned = 0;
-            // Event 11 for labels containing "Poison" and 10 otherwise; this matches
-            // IsPoisonMushroomLabel.
-            byte cloudEvent = label != null && label.IndexOf("Poison", StringComparison.OrdinalIgnoreCase) >= 0 ? (byte)11 : (byte)10;
+            // The poison kind for labels containing "Poison" and the exploding kind otherwise; this
+            // matches IsPoisonMushroomLabel.
+            byte cloudEvent = label != null && label.IndexOf("Poison", StringComparison.OrdinalIgnoreCase) >= 0 ? KindPoisonShroom : KindExploShroom;
             for (int k = 0; k < count; k++)
             {
                 // Each cloud is 0.4 above the origin and jittered up to 0.25 on X and Z.
@@ -389,7 +389,7 @@ namespace TrappedLuggage
                 if (go == null) go = CloneCachedProto("voicethief", pos, rot);
                 if (go == null) continue;
                 ArmRaven(go, pos, rot);
-                BroadcastCloneIfLocal(go, 4, pos, rot, null, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindRaven, pos, rot, null, 0f, 0f, 0f);
                 spawned++;
             }
 
@@ -502,9 +502,9 @@ namespace TrappedLuggage
             if (!_applyingRemoteClone)
             {
                 bool ghost = label != null && label.IndexOf("ghost", StringComparison.OrdinalIgnoreCase) >= 0;
-                // Event 14 for labels containing "ghost" and 15 otherwise; the despawn time
-                // travels with it.
-                BroadcastCloneTrap(ghost ? (byte)14 : (byte)15, pos, Quaternion.identity, 0, despawnAfter, 0f, 0f);
+                // The ghost kind for labels containing "ghost" and the raven kind otherwise; the
+                // despawn time travels with it.
+                BroadcastCloneTrap(ghost ? KindGhostVfx : KindRavenVfx, pos, Quaternion.identity, 0, despawnAfter, 0f, 0f);
             }
         }
 

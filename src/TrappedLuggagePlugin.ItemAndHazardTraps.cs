@@ -31,7 +31,7 @@ namespace TrappedLuggage
             int arrows = Random.Range(S(arrowCountMin), S(arrowCountMax) + 1);
             StickArrowsOnOwner(opener, arrows);
             // The count rolled here is sent along with the broadcast.
-            BroadcastCloneTrap(19, origin, Quaternion.identity,
+            BroadcastCloneTrap(KindArrows, origin, Quaternion.identity,
                 ViewIdOf(opener), arrows, 0f, 0f);
             Log($"Stuck {arrows} arrow(s) into {opener.characterName ?? "opener"}.");
         }
@@ -189,7 +189,7 @@ namespace TrappedLuggage
             FinishAntiSphere(go, pos);
             // When broadcast is false the sphere is spawned without being sent out again.
             if (broadcast)
-                BroadcastCloneIfLocal(go, 12, pos, Quaternion.identity, opener, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindAntiSphere, pos, Quaternion.identity, opener, 0f, 0f, 0f);
             return true;
         }
 
@@ -255,7 +255,7 @@ namespace TrappedLuggage
                 }
 
                 ArmJellyfish(go, opener, pos);
-                BroadcastCloneIfLocal(go, 6, pos, Quaternion.identity, opener, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindJellyfish, pos, Quaternion.identity, opener, 0f, 0f, 0f);
                 spawned++;
             }
             Log($"Spawned {spawned} jellyfish at opener feet.");
@@ -325,7 +325,7 @@ namespace TrappedLuggage
                 if (go == null) continue;
 
                 ArmTumbleweed(go, opener, pos);
-                BroadcastCloneIfLocal(go, 17, pos, rot, opener, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindTumbleweed, pos, rot, opener, 0f, 0f, 0f);
                 spawned++;
             }
 
@@ -701,7 +701,7 @@ namespace TrappedLuggage
                 if (go == null) continue;
 
                 FireHazardFx(go, false);
-                BroadcastCloneIfLocal(go, 7, pos, Quaternion.identity, opener, 45f, 0f, 0f);
+                BroadcastCloneIfLocal(go, KindUrchin, pos, Quaternion.identity, opener, 45f, 0f, 0f);
                 spawned++;
             }
             Log($"Urchins: spawned {spawned}/{count} at opener feet.");

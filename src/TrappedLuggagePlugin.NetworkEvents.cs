@@ -31,7 +31,7 @@ namespace TrappedLuggage
                 GameObject? go = CloneHazardAt(tpl, p, Quaternion.identity, "FlashPlant", 8f);
                 if (go == null) continue;
                 FireHazardFx(go, explodeAoe: true);
-                BroadcastCloneIfLocal(go, 8, p, Quaternion.identity, opener, 8f);
+                BroadcastCloneIfLocal(go, KindFlashPlant, p, Quaternion.identity, opener, 8f);
                 spawned++;
             }
             Log($"Flash plant: spawned {spawned}/{count}.");
@@ -57,7 +57,7 @@ namespace TrappedLuggage
                 if (go == null) continue;
                 ApplyGeyserTuning(go);
                 FireHazardFx(go, explodeAoe: false);
-                BroadcastCloneIfLocal(go, 9, p, Quaternion.identity, opener);
+                BroadcastCloneIfLocal(go, KindGeyser, p, Quaternion.identity, opener);
                 spawned++;
             }
             Log($"Geysers: spawned {spawned}/{count} and triggered.");
@@ -121,7 +121,7 @@ namespace TrappedLuggage
             else
             {
                 SpawnLocalEruption(pos, speed, skip);
-                BroadcastCloneTrap(13, pos, Quaternion.LookRotation(Vector3.up), 0, speed, skip, 0f);
+                BroadcastCloneTrap(KindEruption, pos, Quaternion.LookRotation(Vector3.up), 0, speed, skip, 0f);
             }
         }
 
@@ -152,10 +152,10 @@ namespace TrappedLuggage
         private bool BroadcastEruptionTiming(Vector3 pos, float speed, float skip)
         {
             if (!PhotonNetwork.InRoom) return false;
-            object[] payload = new object[] { EruptionEventMagic, 2, (byte)1, pos.x, pos.y, pos.z, speed, skip };
+            object[] payload = new object[] { EruptionEventMagic, EruptionEventProtocol, SubEruptionTiming, pos.x, pos.y, pos.z, speed, skip };
             try
             {
-                PhotonNetwork.RaiseEvent(199, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+                PhotonNetwork.RaiseEvent(EruptionEventCode, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
                 Log($"Eruption: timing event sent to others (speed={speed:0.##} skip={skip:0.##}s).");
                 return true;
             }
@@ -168,20 +168,20 @@ namespace TrappedLuggage
 
         public void OnEvent(EventData photonEvent)
         {
-            if (photonEvent == null || photonEvent.Code != 199) return;
+            if (photonEvent == null || photonEvent.Code != EruptionEventCode) return;
             try
             {
                 if (!(photonEvent.CustomData is object[] arr) || arr.Length < 3) return;
                 string? magic = arr[0] as string;
                 if (magic != EruptionEventMagic) return;
                 int version = ToInt(arr[1]);
-                if (version != 2) return;
+                if (version != EruptionEventProtocol) return;
 
                 NotePeerHasMod(photonEvent.Sender);
 
                 byte kind = Convert.ToByte(arr[2]);
-                if (kind == 5) return; // presence
-                if (kind == 1)
+                if (kind == SubPresence) return;
+                if (kind == SubEruptionTiming)
                 {
                     if (arr.Length < 8) return;
                     Vector3 pos = new Vector3(ToFloat(arr[3]), ToFloat(arr[4]), ToFloat(arr[5]));
@@ -190,19 +190,19 @@ namespace TrappedLuggage
                     QueueEruptionTiming(pos, speed, skip);
                     return;
                 }
-                if (kind == 2)
+                if (kind == SubHostSettings)
                 {
                     if (!IsFromMasterClient(photonEvent.Sender)) return;
                     ApplyHostSettingsSnapshot(arr);
                     return;
                 }
-                if (kind == 3)
+                if (kind == SubCloneTrap)
                 {
                     if (!IsFromMasterClient(photonEvent.Sender)) return;
                     ReceiveCloneTrap(arr);
                     return;
                 }
-                if (kind == 4)
+                if (kind == SubDynamiteNoCook)
                 {
                     ReceiveDynamiteNoCook(arr);
                     return;
@@ -251,10 +251,10 @@ namespace TrappedLuggage
         private void BroadcastCloneTrap(byte kind, Vector3 pos, Quaternion rot, int openerViewId, float extra0 = 0f, float extra1 = 0f, float extra2 = 0f)
         {
             if (_applyingRemoteClone || !PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
-            object[] payload = new object[] { EruptionEventMagic, 2, (byte)3, kind, pos.x, pos.y, pos.z, rot.x, rot.y, rot.z, rot.w, openerViewId, extra0, extra1, extra2 };
+            object[] payload = new object[] { EruptionEventMagic, EruptionEventProtocol, SubCloneTrap, kind, pos.x, pos.y, pos.z, rot.x, rot.y, rot.z, rot.w, openerViewId, extra0, extra1, extra2 };
             try
             {
-                PhotonNetwork.RaiseEvent(199, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+                PhotonNetwork.RaiseEvent(EruptionEventCode, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
                 Log($"Clone trap kind={kind} sent to others at {Fmt(pos)}");
             }
             catch (Exception e)
@@ -292,74 +292,74 @@ namespace TrappedLuggage
         {
             switch (kind)
             {
-                case 1:
+                case KindSpider:
                     ArmSpider(CloneLocalProp("spider", pos, rot), opener);
                     break;
-                case 2:
+                case KindFlytrap:
                     PlaceFlytrap(CloneLocalProp("flytrap", pos, rot), pos);
                     break;
-                case 3:
+                case KindCondor:
                     ArmCondor(CloneLocalProp("condor", pos, rot), opener, new Vector3(extra0, extra1, extra2));
                     break;
-                case 4:
+                case KindRaven:
                     ArmRaven(CloneLocalProp("voicethief", pos, rot), pos, rot);
                     break;
-                case 5:
+                case KindSpike:
                     ArmSpikeTrap(CloneLocalProp("spiketrap", pos, rot) ?? CloneSceneTemplate<Peak.SpikeTrap>(pos, rot), pos);
                     break;
-                case 6:
+                case KindJellyfish:
                     ArmJellyfish(CloneLocalProp("jellyfish", pos, rot) ?? CloneSceneTemplate<SlipperyJellyfish>(pos, rot), opener, pos);
                     break;
-                case 7:
+                case KindUrchin:
                 {
                     GameObject? urchin = CloneHazardAt(GetHazardTemplate((RunSettings.SETTINGTYPE)1100, new[] { "Urchin" }), pos, rot, "Urchin", extra0 > 0f ? extra0 : 45f);
                     FireHazardFx(urchin, explodeAoe: false);
                     break;
                 }
-                case 8:
+                case KindFlashPlant:
                 {
                     GameObject? flash = CloneHazardAt(FindFlashPlantTemplate(), pos, rot, "FlashPlant", extra0 > 0f ? extra0 : 8f);
                     FireHazardFx(flash, explodeAoe: true);
                     break;
                 }
-                case 9:
+                case KindGeyser:
                 {
                     GameObject? geyser = CloneHazardAt(GetHazardTemplate((RunSettings.SETTINGTYPE)2000, new[] { "Geyser" }), pos, rot, "Geyser", 0f);
                     ApplyGeyserTuning(geyser);
                     FireHazardFx(geyser, explodeAoe: false);
                     break;
                 }
-                case 10:
+                case KindExploShroom:
                     SpawnOneMushroomCloud(FindExploShroomTemplate(), pos, "Exploshroom");
                     break;
-                case 11:
+                case KindPoisonShroom:
                     SpawnOneMushroomCloud(FindPoisonShroomTemplate(), pos, "Poison shroom");
                     break;
-                case 12:
+                case KindAntiSphere:
                     SpawnAntiSphereAt(pos, opener);
                     break;
-                case 13:
+                case KindEruption:
                     SpawnLocalEruption(pos, Mathf.Max(1f, extra0), Mathf.Max(1f, extra1));
                     break;
-                case 14:
+                case KindGhostVfx:
                     BurstSceneVfx(new[] { "ghosts" }, pos, extra0 > 0f ? extra0 : 10f, "Fog ghosts", pinToSpawnPos: true);
                     break;
-                case 15:
+                case KindRavenVfx:
                     BurstSceneVfx(new[] { "Raven Particles" }, pos, extra0 > 0f ? extra0 : 8f, "Raven particles", pinToSpawnPos: false);
                     break;
-                case 16:
+                case KindTrickLuggage:
                     ApplyTrickLuggageAt(FindLuggageNear(pos), pos);
                     break;
-                case 17:
+                case KindTumbleweed:
                     ArmTumbleweed(CloneLocalProp("tumbleweed", pos, rot) ?? CloneSceneTemplate<TumbleWeed>(pos, rot), opener, pos);
                     break;
-                case 18:
+                case KindGhostBall:
                     ArmGhostBall(CloneLocalProp("ghostball", pos, rot), opener, pos, rot);
                     break;
-                case 19:
+                case KindArrows:
                     StickArrowsOnOwner(opener, Mathf.Max(1, Mathf.RoundToInt(extra0)));
                     break;
-                case 20:
+                case KindThornsStatus:
                     ApplyThornsOnOwner(opener, Mathf.Max(0, Mathf.RoundToInt(extra0)));
                     break;
                 default:
@@ -430,7 +430,7 @@ namespace TrappedLuggage
         private void BroadcastHostSettingsTo(int actorNumber)
         {
             if (!PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom) return;
-            List<object> payload = new List<object>(_syncedConfig.Count * 2 + 3) { EruptionEventMagic, 2, (byte)2 };
+            List<object> payload = new List<object>(_syncedConfig.Count * 2 + 3) { EruptionEventMagic, EruptionEventProtocol, SubHostSettings };
             for (int i = 0; i < _syncedConfig.Count; i++)
             {
                 ConfigEntryBase entry = _syncedConfig[i];
@@ -443,7 +443,7 @@ namespace TrappedLuggage
                 : new RaiseEventOptions { TargetActors = new[] { actorNumber } };
             try
             {
-                PhotonNetwork.RaiseEvent(199, payload.ToArray(), options, SendOptions.SendReliable);
+                PhotonNetwork.RaiseEvent(EruptionEventCode, payload.ToArray(), options, SendOptions.SendReliable);
                 Log($"Host settings sent ({_syncedConfig.Count} values)" + (actorNumber > 0 ? $" to actor {actorNumber}." : "."));
             }
             catch (Exception e)
@@ -469,10 +469,10 @@ namespace TrappedLuggage
         private void BroadcastPresence()
         {
             if (!PhotonNetwork.InRoom) return;
-            object[] payload = new object[] { EruptionEventMagic, 2, (byte)5 };
+            object[] payload = new object[] { EruptionEventMagic, EruptionEventProtocol, SubPresence };
             try
             {
-                PhotonNetwork.RaiseEvent(199, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+                PhotonNetwork.RaiseEvent(EruptionEventCode, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
             }
             catch (Exception e)
             {

@@ -511,10 +511,10 @@ namespace TrappedLuggage
             if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
             if (viewId <= 0) return;
             // The receiver reads the view ID from index 3.
-            var content = new object[] { EruptionEventMagic, 2, (byte)4, viewId };
+            var content = new object[] { EruptionEventMagic, EruptionEventProtocol, SubDynamiteNoCook, viewId };
             try
             {
-                PhotonNetwork.RaiseEvent(199, content, new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
+                PhotonNetwork.RaiseEvent(EruptionEventCode, content, new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
             }
             catch (Exception ex) { Logger.LogWarning("Dynamite no-cook event failed: " + ex.Message); }
         }
