@@ -218,8 +218,7 @@ public partial class TrappedLuggagePlugin : BaseUnityPlugin, IOnEventCallback, I
         }
     }
 
-    private IEnumerator SummonScoutmaster(Vector3 luggagePos, Character target) {
-        Vector3 teleportPos = luggagePos;
+    private IEnumerator SummonScoutmaster(Vector3 teleportPos, Character target) {
         // The snapshot taken before spawning lets the new Scoutmaster be told apart from ones
         // already active when the returned object does not carry the component.
         HashSet<int> before = SnapshotScoutmasterIds();

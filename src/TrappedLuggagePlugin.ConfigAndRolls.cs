@@ -15,28 +15,28 @@ namespace TrappedLuggage
     {
         private void SetupConfig()
         {
-            enableDebugLogging = base.Config.Bind("General", "EnableDebugLogging", false, "If true, write trap rolls, scrapes, and spawn details to the BepInEx log. Off by default. Turn on only when testing or sending logs. Warnings still print either way. This setting is local and is not taken from the host.");
-            rosterMenuKey = base.Config.Bind("General", "RosterMenuKey", KeyCode.Backslash, "Key that opens the player roster (who has this mod). Used with RosterMenuModifier when RosterMenuUseModifier is on.");
-            rosterMenuModifier = base.Config.Bind("General", "RosterMenuModifier", KeyCode.LeftControl, "Optional modifier for the roster menu. Default LeftControl (Ctrl+\\). LeftControl also accepts RightControl. Set to None or turn off RosterMenuUseModifier to use the key alone.");
-            rosterMenuUseModifier = base.Config.Bind("General", "RosterMenuUseModifier", true, "If true, hold RosterMenuModifier plus RosterMenuKey to open the roster. If false, RosterMenuKey alone toggles it.");
-            enableHostOnlyTraps = Track(base.Config.Bind("HostOnly", "EnableHostOnlyTraps", true, "Master switch for Photon loot/mobs (scorpions, dynamite, Scoutmaster, ticks, …). The whole lobby sees them even if only the host has this mod. Clients with the mod still use the host's chances."));
-            enableAllClientsTraps = Track(base.Config.Bind("AllClients", "EnableAllClientsTraps", true, "Master switch for WilIsland/scene clones (spiders, flytraps, condors, ravens, geysers, …). The host still rolls them. Anyone who should see the trap needs this mod. Turn this OFF to never roll any AllClients traps."));
+            enableDebugLogging = Config.Bind("General", "EnableDebugLogging", false, "If true, write trap rolls, scrapes, and spawn details to the BepInEx log. Off by default. Turn on only when testing or sending logs. Warnings still print either way. This setting is local and is not taken from the host.");
+            rosterMenuKey = Config.Bind("General", "RosterMenuKey", KeyCode.Backslash, "Key that opens the player roster (who has this mod). Used with RosterMenuModifier when RosterMenuUseModifier is on.");
+            rosterMenuModifier = Config.Bind("General", "RosterMenuModifier", KeyCode.LeftControl, "Optional modifier for the roster menu. Default LeftControl (Ctrl+\\). LeftControl also accepts RightControl. Set to None or turn off RosterMenuUseModifier to use the key alone.");
+            rosterMenuUseModifier = Config.Bind("General", "RosterMenuUseModifier", true, "If true, hold RosterMenuModifier plus RosterMenuKey to open the roster. If false, RosterMenuKey alone toggles it.");
+            enableHostOnlyTraps = Track(Config.Bind("HostOnly", "EnableHostOnlyTraps", true, "Master switch for Photon loot/mobs (scorpions, dynamite, Scoutmaster, ticks, …). The whole lobby sees them even if only the host has this mod. Clients with the mod still use the host's chances."));
+            enableAllClientsTraps = Track(Config.Bind("AllClients", "EnableAllClientsTraps", true, "Master switch for WilIsland/scene clones (spiders, flytraps, condors, ravens, geysers, …). The host still rolls them. Anyone who should see the trap needs this mod. Turn this OFF to never roll any AllClients traps."));
 
             // The old key is bound first only so its saved value can be read before the entry is
             // removed. It then becomes the default for the new key. BepInEx uses a bind default
             // only when the key is absent from the file, so this carries the setting over only
             // until the new key has been saved.
-            var coffinCfg = base.Config.Bind("HostOnly", "TrapRespawnCoffin", false, "Obsolete. Use General.TrapRespawnStatue.");
+            var coffinCfg = Config.Bind("HostOnly", "TrapRespawnCoffin", false, "Obsolete. Use General.TrapRespawnStatue.");
             var migrateStatue = coffinCfg.Value;
-            base.Config.Remove(coffinCfg.Definition);
-            trapRespawnStatue = Track(base.Config.Bind("General", "TrapRespawnStatue", migrateStatue, "If false, opening a scout statue / respawn coffin never rolls traps. Those bags are for mystic items and player respawns."));
+            Config.Remove(coffinCfg.Definition);
+            trapRespawnStatue = Track(Config.Bind("General", "TrapRespawnStatue", migrateStatue, "If false, opening a scout statue / respawn coffin never rolls traps. Those bags are for mystic items and player respawns."));
 
-            var oldMaxTraps = base.Config.Bind("HostOnly", "MaxTrapsPerLuggage", 1, "Obsolete. Use General.MaxTrapsPerLuggage.");
+            var oldMaxTraps = Config.Bind("HostOnly", "MaxTrapsPerLuggage", 1, "Obsolete. Use General.MaxTrapsPerLuggage.");
             // Only the old entry is removed here. Its value is not passed on, so the new key
             // starts from its own default of 1.
-            base.Config.Remove(oldMaxTraps.Definition);
-            maxTrapsPerLuggage = Track(base.Config.Bind("General", "MaxTrapsPerLuggage", 1, "-1 = keep rolling extra traps (same TrapChancePercent) until a miss or every type is used. 0 = no traps. 1+ = at most that many different types per bag, never the same type twice. The first trap still has to pass TrapChancePercent."));
-            trapChancePercent = Track(base.Config.Bind("General", "TrapChancePercent", 10, "Percentage chance (0-100) that opened luggage has any trap at all. If it hits and MaxTrapsPerLuggage allows more than one, this same chance is rolled again for each extra trap. Each trap type's ChancePercent is only a weight for which type is picked."));
+            Config.Remove(oldMaxTraps.Definition);
+            maxTrapsPerLuggage = Track(Config.Bind("General", "MaxTrapsPerLuggage", 1, "-1 = keep rolling extra traps (same TrapChancePercent) until a miss or every type is used. 0 = no traps. 1+ = at most that many different types per bag, never the same type twice. The first trap still has to pass TrapChancePercent."));
+            trapChancePercent = Track(Config.Bind("General", "TrapChancePercent", 10, "Percentage chance (0-100) that opened luggage has any trap at all. If it hits and MaxTrapsPerLuggage allows more than one, this same chance is rolled again for each extra trap. Each trap type's ChancePercent is only a weight for which type is picked."));
 
             antiSphere = BindTrap("AntiGravSphere", 10, allClients: false, forceTick: true);
             antiSphereCountMin = BindOpt(antiSphere, "CountMin", 1, "Minimum anti-grav spheres.");
@@ -240,7 +240,7 @@ namespace TrappedLuggage
 
             id = _resolvedDynamiteId;
             prefabName = _resolvedDynamitePrefabName;
-            Log(string.Format("Resolved Dynamite -> ID {0}, prefab '{1}'", (object)id, (object)prefabName));
+            Log(string.Format("Resolved Dynamite -> ID {0}, prefab '{1}'", id, prefabName));
             return true;
         }
 
@@ -469,7 +469,7 @@ namespace TrappedLuggage
             chance = Mathf.Clamp(chance, 0, 100);
             var roll = UnityEngine.Random.Range(0, 100);
             var hit = roll < chance;
-            Log(string.Format("{0}: chance={1} roll={2} -> {3}", (object)label, (object)chance, (object)roll, (object)(hit ? "HIT" : "miss")));
+            Log(string.Format("{0}: chance={1} roll={2} -> {3}", label, chance, roll, hit ? "HIT" : "miss"));
             return hit;
         }
 
@@ -495,7 +495,7 @@ namespace TrappedLuggage
                 acc += w;
                 if (roll < acc)
                 {
-                    Log(string.Format("{0}: picked (weight={1} roll={2}/{3})", (object)remaining[i].Name, (object)w, (object)roll, (object)totalWeight));
+                    Log(string.Format("{0}: picked (weight={1} roll={2}/{3})", remaining[i].Name, w, roll, totalWeight));
                     return i;
                 }
             }
@@ -508,7 +508,7 @@ namespace TrappedLuggage
         /// separator may differ between machines.
         /// </summary>
         private static string Fmt(Vector3 v)
-            => string.Format("({0:0.00}, {1:0.00}, {2:0.00})", (object)v.x, (object)v.y, (object)v.z);
+            => string.Format("({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
 
         /// <summary>
         /// x and z are each uniform in [-xz, xz]. y is a fixed lift, not random. From origin

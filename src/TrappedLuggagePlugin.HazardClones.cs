@@ -352,7 +352,7 @@ namespace TrappedLuggage
 
         private void SpawnRavens(Vector3 origin)
         {
-            if (this.S<bool>(ravenBurstParticles))
+            if (S<bool>(ravenBurstParticles))
                 BurstSceneVfx(new[] { "Raven Particles" }, origin + Vector3.up * 0.5f, 8f, "Raven particles", false);
 
             GameObject proto = GetProto("voicethief");
@@ -369,7 +369,7 @@ namespace TrappedLuggage
 
             // The int overload of Random.Range excludes its maximum, so the +1 makes ravenCountMax
             // inclusive; min 2, max 4 gives 2 to 4. There is always at least one raven.
-            int count = Mathf.Max(1, Random.Range(this.S<int>(ravenCountMin), this.S<int>(ravenCountMax) + 1));
+            int count = Mathf.Max(1, Random.Range(S<int>(ravenCountMin), S<int>(ravenCountMax) + 1));
             int spawned = 0;
             string protoName = proto.name;
             for (int i = 0; i < count; i++)
@@ -436,7 +436,7 @@ namespace TrappedLuggage
             if (raven.anim != null)
                 raven.anim.Play("FlyAway", 0, 0f);
             // The lifetime is never below 0.5 s and is 6 s when the setting is absent.
-            float life = ravenFlyLifetime != null ? Mathf.Max(0.5f, this.S<float>(ravenFlyLifetime)) : 6f;
+            float life = ravenFlyLifetime != null ? Mathf.Max(0.5f, S<float>(ravenFlyLifetime)) : 6f;
             yield return new WaitForSeconds(life);
             if (raven == null) yield break;
             PhotonView view = raven._networkView ?? raven.GetComponent<PhotonView>();

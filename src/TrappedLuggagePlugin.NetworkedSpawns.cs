@@ -457,7 +457,6 @@ namespace TrappedLuggage
 
                 spawned++;
                 Log($"LIT DYNAMITE[{i + 1}/{count}]: '{go.name}' at {Fmt(go.transform.position)} view={(pv != null ? pv.ViewID : 0)}");
-                go = null;
             }
 
             Log($"LIT DYNAMITE: done ({spawned}/{count} spawned)");

@@ -17,7 +17,7 @@ using Random = UnityEngine.Random;
 
 namespace TrappedLuggage
 {
-    public partial class TrappedLuggagePlugin : BepInEx.BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks, IMatchmakingCallbacks
+    public partial class TrappedLuggagePlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks, IMatchmakingCallbacks
     {
         /// <summary>
         /// Looks up the string-keyed proto first, then the int-keyed setting cache, and only then

@@ -414,8 +414,7 @@ namespace TrappedLuggage
             if (inactive != null) return inactive;
             if (prefabAsset != null) return prefabAsset;
 
-            GameObject named = FindNamedSceneObject(nameHints);
-            return named;
+            return FindNamedSceneObject(nameHints);
         }
 
         private static bool IsIgnoredHazardGo(GameObject go)
