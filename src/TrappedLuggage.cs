@@ -168,7 +168,7 @@ public partial class TrappedLuggagePlugin : BaseUnityPlugin, IOnEventCallback, I
         return sceneTemplate ?? assetTemplate;
     }
 
-    private bool RegisterPhotonPrefab(string key, GameObject template) {
+    private bool IsPhotonPrefabRegistered(string key, GameObject template) {
         DefaultPool pool = PhotonNetwork.PrefabPool as DefaultPool;
         if (pool == null || pool.ResourceCache == null || template == null) return false;
         return pool.ResourceCache.ContainsKey(key) && pool.ResourceCache[key] != null;

@@ -38,32 +38,32 @@ namespace TrappedLuggage
             maxTrapsPerLuggage = Track(Config.Bind("General", "MaxTrapsPerLuggage", 1, "-1 = keep rolling extra traps (same TrapChancePercent) until a miss or every type is used. 0 = no traps. 1+ = at most that many different types per bag, never the same type twice. The first trap still has to pass TrapChancePercent."));
             trapChancePercent = Track(Config.Bind("General", "TrapChancePercent", 10, "Percentage chance (0-100) that opened luggage has any trap at all. If it hits and MaxTrapsPerLuggage allows more than one, this same chance is rolled again for each extra trap. Each trap type's ChancePercent is only a weight for which type is picked."));
 
-            antiSphere = BindTrap("AntiGravSphere", 10, allClients: false, forceTick: true);
+            antiSphere = BindTrap("AntiGravSphere", 10, allClients: false, defaultEnable: true);
             antiSphereCountMin = BindOpt(antiSphere, "CountMin", 1, "Minimum anti-grav spheres.");
             antiSphereCountMax = BindOpt(antiSphere, "CountMax", 2, "Maximum anti-grav spheres.");
 
-            beeSwarm = BindTrap("BeeSwarm", 10, allClients: false, forceTick: true);
+            beeSwarm = BindTrap("BeeSwarm", 10, allClients: false, defaultEnable: true);
             beeSwarmCountMin = BindOpt(beeSwarm, "CountMin", 1, "Minimum bee swarms.");
             beeSwarmCountMax = BindOpt(beeSwarm, "CountMax", 2, "Maximum bee swarms.");
             beeSwarmAngerTime = BindOpt(beeSwarm, "AngerDuration", 20f, "Seconds bees stay angry.");
 
-            beetles = BindTrap("Beetles", 10, allClients: false, forceTick: true);
+            beetles = BindTrap("Beetles", 10, allClients: false, defaultEnable: true);
             beetleCountMin = BindOpt(beetles, "CountMin", 1, "Minimum beetles.");
             beetleCountMax = BindOpt(beetles, "CountMax", 2, "Maximum beetles.");
             beetleLifetime = BindOpt(beetles, "Lifetime", 30f, "Seconds before beetles despawn. 0 = stay until the biome unloads.");
 
-            litDynamite = BindTrap("Dynamite", 10, allClients: false, forceTick: true);
+            litDynamite = BindTrap("Dynamite", 10, allClients: false, defaultEnable: true);
             dynamiteCountMin = BindOpt(litDynamite, "CountMin", 1, "Minimum lit dynamite sticks to drop into the luggage.");
             dynamiteCountMax = BindOpt(litDynamite, "CountMax", 2, "Maximum lit dynamite sticks to drop into the luggage.");
             dynamiteFuseSeconds = BindOpt(litDynamite, "FuseSeconds", 0f, "Lit fuse length. 0 = explode instantly. Vanilla is about 5 seconds.");
             dynamiteCooksItems = BindOpt(litDynamite, "CookItemsOnExplode", false, "If false, only dynamite spawned by this trap will not cook nearby items. World / loot dynamite still cooks.");
 
-            frogs = BindTrap("Frogs", 10, allClients: false, forceTick: true);
+            frogs = BindTrap("Frogs", 10, allClients: false, defaultEnable: true);
             frogCountMin = BindOpt(frogs, "CountMin", 1, "Minimum frogs.");
             frogCountMax = BindOpt(frogs, "CountMax", 2, "Maximum frogs.");
             frogLifetime = BindOpt(frogs, "Lifetime", 30f, "Seconds before frogs despawn. 0 = stay until the biome unloads.");
 
-            ghostBall = BindTrap("GhostBall", 10, allClients: true, forceTick: true);
+            ghostBall = BindTrap("GhostBall", 10, allClients: true, defaultEnable: true);
             ghostBallLifetime = BindOpt(ghostBall, "Lifetime", 45f, "Seconds the ghost can exist before it fades. Counts up from 0.");
             ghostBallDelay = BindOpt(ghostBall, "SpawnDelay", 1f, "Seconds to wait after opening luggage before the ghost appears.");
             ghostSpawnDistance = BindOpt(ghostBall, "SpawnDistanceAhead", 1f, "How far in front of the opener the ghost appears, then charges in.");
@@ -72,72 +72,72 @@ namespace TrappedLuggage
             ghostChargeSpeedMult = BindOpt(ghostBall, "ChargeSpeedMultiplier", 3.5f, "Vanilla chase speed multiplied while charging at the opener.");
             ghostBurstParticles = BindOpt(ghostBall, "AlsoBurstFogGhosts", true, "Burst Gloom fog-ghost particles out of the luggage immediately (not delayed with the ball). Gloom only.");
 
-            mandrakes = BindTrap("Mandrakes", 10, allClients: false, forceTick: true);
+            mandrakes = BindTrap("Mandrakes", 10, allClients: false, defaultEnable: true);
             mandrakeCountMin = BindOpt(mandrakes, "CountMin", 1, "Minimum mandrakes.");
             mandrakeCountMax = BindOpt(mandrakes, "CountMax", 2, "Maximum mandrakes.");
 
-            zombies = BindTrap("MushroomZombies", 10, allClients: false, forceTick: true);
+            zombies = BindTrap("MushroomZombies", 10, allClients: false, defaultEnable: true);
             zombieCountMin = BindOpt(zombies, "CountMin", 1, "Minimum zombies.");
             zombieCountMax = BindOpt(zombies, "CountMax", 2, "Maximum zombies.");
             zombieLifetime = BindOpt(zombies, "Lifetime", 60f, "Seconds before zombies die.");
             zombieChaseTime = BindOpt(zombies, "ForcedChaseTime", 60f, "Seconds zombies are forced onto the opener.");
 
-            ravens = BindTrap("Ravens", 10, allClients: true, forceTick: true);
+            ravens = BindTrap("Ravens", 10, allClients: true, defaultEnable: true);
             ravenCountMin = BindOpt(ravens, "CountMin", 2, "Minimum perched ravens to spawn and scare off.");
             ravenCountMax = BindOpt(ravens, "CountMax", 4, "Maximum perched ravens to spawn and scare off.");
             ravenBurstParticles = BindOpt(ravens, "AlsoBurstRavenParticles", true, "Also play the Raven Particles VFX from the luggage.");
             ravenFlyLifetime = BindOpt(ravens, "FlyAwayLifetime", 6f, "Seconds the perched ravens stay in the world after FlyAway starts. Vanilla is 2.5.");
 
-            scorpions = BindTrap("Scorpions", 10, allClients: false, forceTick: true);
+            scorpions = BindTrap("Scorpions", 10, allClients: false, defaultEnable: true);
             scorpionCountMin = BindOpt(scorpions, "CountMin", 1, "Minimum scorpions.");
             scorpionCountMax = BindOpt(scorpions, "CountMax", 2, "Maximum scorpions.");
             scorpionLifetime = BindOpt(scorpions, "Lifetime", 30f, "Seconds before scorpions despawn. 0 = stay until the biome unloads.");
 
-            scoutmaster = BindTrap("Scoutmaster", 10, allClients: false, forceTick: true);
+            scoutmaster = BindTrap("Scoutmaster", 10, allClients: false, defaultEnable: true);
             scoutmasterCountMin = BindOpt(scoutmaster, "CountMin", 1, "Minimum Scoutmasters.");
             scoutmasterCountMax = BindOpt(scoutmaster, "CountMax", 2, "Maximum Scoutmasters. Each is a new Scoutmaster.");
             scoutmasterChaseTime = BindOpt(scoutmaster, "ForcedChaseTime", 60f, "Seconds each Scoutmaster is forced to chase the opener.");
 
-            condors = BindTrap("Condors", 10, allClients: true, forceTick: true);
+            condors = BindTrap("Condors", 10, allClients: true, defaultEnable: true);
             condorHeight = BindOpt(condors, "HeightAbovePlayer", 1f, "How far above the opener the condor appears before it swoops.");
             condorRadius = BindOpt(condors, "LoopRadius", 10f, "How wide the condor circles after a miss / after dropping you.");
             condorNestHeight = BindOpt(condors, "NestHeight", 100f, "Dummy nest height above the luggage if the cloned condor has no nest.");
             condorLifetime = BindOpt(condors, "Lifetime", 25f, "Seconds before the spawned condor is destroyed.");
 
-            tickTrap = BindTrap("TickTrap", 10, allClients: false, forceTick: true);
+            tickTrap = BindTrap("TickTrap", 10, allClients: false, defaultEnable: true);
             tickCountMin = BindOpt(tickTrap, "CountMin", 1, "Minimum ticks to attach. Vanilla only keeps one unless PEAK Ticks is installed.");
             tickCountMax = BindOpt(tickTrap, "CountMax", 2, "Maximum ticks to attach. Extra attaches fail quietly without PEAK Ticks.");
 
-            tornado = BindTrap("Tornado", 10, allClients: false, forceTick: true);
+            tornado = BindTrap("Tornado", 10, allClients: false, defaultEnable: true);
             tornadoCountMin = BindOpt(tornado, "CountMin", 1, "Minimum tornadoes.");
             tornadoCountMax = BindOpt(tornado, "CountMax", 1, "Maximum tornadoes.");
             tornadoLifetime = BindOpt(tornado, "Lifetime", 5f, "Seconds the tornado lasts.");
 
-            tumbleweeds = BindTrap("Tumbleweeds", 10, allClients: true, forceTick: true);
+            tumbleweeds = BindTrap("Tumbleweeds", 10, allClients: true, defaultEnable: true);
             tumbleweedCountMin = BindOpt(tumbleweeds, "CountMin", 1, "Minimum tumbleweeds.");
             tumbleweedCountMax = BindOpt(tumbleweeds, "CountMax", 2, "Maximum tumbleweeds.");
 
-            arrowTraps = BindTrap("ArrowTraps", 10, allClients: true, forceTick: true);
+            arrowTraps = BindTrap("ArrowTraps", 10, allClients: true, defaultEnable: true);
             arrowCountMin = BindOpt(arrowTraps, "CountMin", 1, "Minimum arrows stuck into the opener.");
             arrowCountMax = BindOpt(arrowTraps, "CountMax", 2, "Maximum arrows stuck into the opener.");
 
-            eruptions = BindTrap("Eruptions", 10, allClients: true, forceTick: true);
+            eruptions = BindTrap("Eruptions", 10, allClients: true, defaultEnable: true);
             eruptionWindupSpeed = BindOpt(eruptions, "WindupSpeed", 1f, "How fast the luggage eruption intro plays. 1 = vanilla Caldera rumble. Values below 1 are treated as 1 — lower breaks the spawn.");
             eruptionSkipAheadSeconds = BindOpt(eruptions, "SkipAheadSeconds", 1f, "Jump this many seconds into the eruption as soon as it spawns. Values below 1 are treated as 1 — lower can spawn nothing or the wrong trap.");
 
-            explodingMushrooms = BindTrap("ExplodingMushrooms", 10, allClients: true, forceTick: true);
+            explodingMushrooms = BindTrap("ExplodingMushrooms", 10, allClients: true, defaultEnable: true);
             explodingMushroomCountMin = BindOpt(explodingMushrooms, "CountMin", 1, "Minimum exploding mushrooms.");
             explodingMushroomCountMax = BindOpt(explodingMushrooms, "CountMax", 2, "Maximum exploding mushrooms.");
 
-            flashPlant = BindTrap("FlashPlant", 10, allClients: true, forceTick: true);
+            flashPlant = BindTrap("FlashPlant", 10, allClients: true, defaultEnable: true);
             flashPlantCountMin = BindOpt(flashPlant, "CountMin", 1, "Minimum flash plants.");
             flashPlantCountMax = BindOpt(flashPlant, "CountMax", 2, "Maximum flash plants.");
 
-            flytraps = BindTrap("Flytraps", 10, allClients: true, forceTick: true);
+            flytraps = BindTrap("Flytraps", 10, allClients: true, defaultEnable: true);
             flytrapCountMin = BindOpt(flytraps, "CountMin", 1, "Minimum flytraps.");
             flytrapCountMax = BindOpt(flytraps, "CountMax", 2, "Maximum flytraps.");
 
-            geysers = BindTrap("Geysers", 10, allClients: true, forceTick: true);
+            geysers = BindTrap("Geysers", 10, allClients: true, defaultEnable: true);
             geyserCountMin = BindOpt(geysers, "CountMin", 1, "Minimum geysers.");
             geyserCountMax = BindOpt(geysers, "CountMax", 2, "Maximum geysers.");
             geyserKnockbackMult = BindOpt(geysers, "KnockbackMultiplier", 1f, "Horizontal launch power vs vanilla geyser. 2 = twice as strong.");
@@ -145,32 +145,32 @@ namespace TrappedLuggage
             geyserParticleSpeedMult = BindOpt(geysers, "ParticleSpeedMultiplier", 1f, "How fast the geyser spray particles erupt.");
             geyserRangeMult = BindOpt(geysers, "RangeMultiplier", 1f, "AOE radius vs vanilla geyser.");
 
-            jellyfish = BindTrap("Jellyfish", 10, allClients: true, forceTick: true);
+            jellyfish = BindTrap("Jellyfish", 10, allClients: true, defaultEnable: true);
             jellyfishCountMin = BindOpt(jellyfish, "CountMin", 1, "Minimum jellyfish.");
             jellyfishCountMax = BindOpt(jellyfish, "CountMax", 2, "Maximum jellyfish.");
 
-            poisonMushrooms = BindTrap("PoisonMushrooms", 10, allClients: true, forceTick: true);
+            poisonMushrooms = BindTrap("PoisonMushrooms", 10, allClients: true, defaultEnable: true);
             poisonMushroomCountMin = BindOpt(poisonMushrooms, "CountMin", 1, "Minimum poison spore clouds.");
             poisonMushroomCountMax = BindOpt(poisonMushrooms, "CountMax", 2, "Maximum poison spore clouds.");
 
-            spiders = BindTrap("Spiders", 10, allClients: true, forceTick: true);
+            spiders = BindTrap("Spiders", 10, allClients: true, defaultEnable: true);
             spiderHeight = BindOpt(spiders, "HeightAbovePlayer", 5f, "How far above the opener the spider spawns.");
             spiderDropDelay = BindOpt(spiders, "DropDelay", 0.15f, "Seconds to wait after spawn before forcing the drop attack.");
             spiderLifetime = BindOpt(spiders, "Lifetime", 8f, "Seconds before the spider is destroyed (stops mid-air hangers).");
 
-            spikeTraps = BindTrap("SpikeTraps", 10, allClients: true, forceTick: true);
+            spikeTraps = BindTrap("SpikeTraps", 10, allClients: true, defaultEnable: true);
             spikeTrapCountMin = BindOpt(spikeTraps, "CountMin", 1, "Minimum spike traps.");
             spikeTrapCountMax = BindOpt(spikeTraps, "CountMax", 2, "Maximum spike traps.");
 
-            thorns = BindTrap("Thorns", 10, allClients: true, forceTick: true);
+            thorns = BindTrap("Thorns", 10, allClients: true, defaultEnable: true);
             thornCount = BindOpt(thorns, "ThornStatusCount", 4, "How many thorns to apply directly to the opener.");
             thornsSpawnCactusBalls = BindOpt(thorns, "AlsoSpawnCactusBalls", true, "Also spawn sticky cactus balls near the luggage.");
             cactusBallCountMin = BindOpt(thorns, "CactusBallCountMin", 1, "Minimum cactus balls.");
             cactusBallCountMax = BindOpt(thorns, "CactusBallCountMax", 2, "Maximum cactus balls.");
 
-            trickLuggage = BindTrap("TrickLuggage", 10, allClients: true, forceTick: true);
+            trickLuggage = BindTrap("TrickLuggage", 10, allClients: true, defaultEnable: true);
 
-            urchins = BindTrap("Urchins", 10, allClients: true, forceTick: true);
+            urchins = BindTrap("Urchins", 10, allClients: true, defaultEnable: true);
             urchinCountMin = BindOpt(urchins, "CountMin", 1, "Minimum urchins.");
             urchinCountMax = BindOpt(urchins, "CountMax", 2, "Maximum urchins.");
         }

@@ -20,9 +20,8 @@ namespace TrappedLuggage
         internal GameObject FindEruptionNear(Vector3 pos)
         {
             GameObject best = null;
-            // Holds the plain distance, not a squared one, of the best match so far; starting at
-            // 16 means only objects closer than 16 units can be returned.
-            float bestSqr = 16f;
+            // Starting at 16 means only objects closer than 16 units can be returned.
+            float bestDistance = 16f;
             GameObject[] all = Resources.FindObjectsOfTypeAll<GameObject>();
             for (int i = 0; i < all.Length; i++)
             {
@@ -42,7 +41,7 @@ namespace TrappedLuggage
 
                 float d = Vector3.Distance(go.transform.position, pos);
                 // Strictly closer only, so on a tie the object found first is kept.
-                if (d >= bestSqr) continue;
+                if (d >= bestDistance) continue;
 
                 // Lava-only child → use the nearest parent named "Eruption…".
                 GameObject candidate = go;
@@ -62,7 +61,7 @@ namespace TrappedLuggage
                 }
 
                 best = candidate;
-                bestSqr = d;
+                bestDistance = d;
             }
             return best;
         }
@@ -182,10 +181,10 @@ namespace TrappedLuggage
                 }
 
                 // Every collider under the object is enabled, not only triggers.
-                Collider[] triggers = go.GetComponentsInChildren<Collider>(true);
-                for (int i = 0; i < triggers.Length; i++)
+                Collider[] colliders = go.GetComponentsInChildren<Collider>(true);
+                for (int i = 0; i < colliders.Length; i++)
                 {
-                    if (triggers[i] != null) triggers[i].enabled = true;
+                    if (colliders[i] != null) colliders[i].enabled = true;
                 }
 
                 if (firstPs != null)
@@ -207,14 +206,14 @@ namespace TrappedLuggage
             int spawned = 0;
             // The poison kind for labels containing "Poison" and the exploding kind otherwise; this
             // matches IsPoisonMushroomLabel.
-            byte cloudEvent = label != null && label.IndexOf("Poison", StringComparison.OrdinalIgnoreCase) >= 0 ? KindPoisonShroom : KindExploShroom;
+            byte cloudKind = label != null && label.IndexOf("Poison", StringComparison.OrdinalIgnoreCase) >= 0 ? KindPoisonShroom : KindExploShroom;
             for (int k = 0; k < count; k++)
             {
                 // Each cloud is 0.4 above the origin and jittered up to 0.25 on X and Z.
                 Vector3 fogPos = origin + Vector3.up * 0.4f + new Vector3(Random.Range(-0.25f, 0.25f), 0f, Random.Range(-0.25f, 0.25f));
                 GameObject go = SpawnOneMushroomCloud(template, fogPos, label);
                 if (go == null) continue;
-                BroadcastCloneIfLocal(go, cloudEvent, fogPos, Quaternion.identity, null, 0f, 0f, 0f);
+                BroadcastCloneIfLocal(go, cloudKind, fogPos, Quaternion.identity, null, 0f, 0f, 0f);
                 spawned++;
             }
             // Counts only clouds that were actually created; a count of zero or less returns 0.

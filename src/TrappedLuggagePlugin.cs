@@ -654,14 +654,14 @@ namespace TrappedLuggage
         // ----------------------- config setup -----------------------
 
         /// <summary>Binds the enable switch and chance weight for one trap type.</summary>
-        private TrapChanceConfig BindTrap(string prefix, int defaultChance = 10, bool allClients = false, bool forceTick = true)
+        private TrapChanceConfig BindTrap(string prefix, int defaultChance = 10, bool allClients = false, bool defaultEnable = true)
         {
             // The section name also decides which config file group the entry lands in and which
             // text its description gets.
             string section = allClients ? "AllClients" : "HostOnly";
             return new TrapChanceConfig
             {
-                Enable = Track(Config.Bind(section, prefix + "Enable", forceTick,
+                Enable = Track(Config.Bind(section, prefix + "Enable", defaultEnable,
                     allClients
                         ? "Enable " + prefix + ". Scene/WilIsland clone — every player who should see it needs this mod."
                         : "Enable " + prefix + ". Photon spawn — the whole lobby sees it even if only the host has this mod.")),
