@@ -193,16 +193,9 @@ namespace TrappedLuggage
             Item item = null;
             // Lookup order is by name, then by item ID, then a scan of loaded Dynamite components.
             // Each step runs only if the earlier ones gave no item.
-            if (ItemDatabase.TryGetItem("Dynamite", out item) && item != null)
-            {
-            }
-            else if (ItemDatabase.TryGetItem(FallbackDynamiteID, out item) && item != null)
-            {
-            }
-            else
-            {
+            if ((!ItemDatabase.TryGetItem("Dynamite", out item) || item == null) &&
+                (!ItemDatabase.TryGetItem(FallbackDynamiteID, out item) || item == null))
                 item = null;
-            }
 
             if (item == null)
             {

@@ -77,26 +77,24 @@ namespace TrappedLuggage
             }
 
             CacheBiomesFromMapHandler();
+            CacheEveryBiomeObject();
+            CacheEruptionPrefabs();
+
+            var gates = Resources.FindObjectsOfTypeAll<DisableBasedOnRunSettings>();
+            for (int i = 0; i < gates.Length; i++)
             {
-                CacheEveryBiomeObject();
-                CacheEruptionPrefabs();
-
-                var gates = Resources.FindObjectsOfTypeAll<DisableBasedOnRunSettings>();
-                for (int i = 0; i < gates.Length; i++)
-                {
-                    DisableBasedOnRunSettings dbrs = gates[i];
-                    if (dbrs == null || dbrs.gameObject == null) continue;
-                    if (IsIgnoredHazardGo(dbrs.gameObject)) continue;
-                    if (!IsCachedHazardSetting(dbrs.disableIfSettingDisabled)) continue;
-                    CacheHazardProto((int)dbrs.disableIfSettingDisabled, dbrs.gameObject);
-                }
-                var spawners = Resources.FindObjectsOfTypeAll<PropSpawner>();
-                for (int i = 0; i < spawners.Length; i++) CachePropSpawner(spawners[i]);
-
-                TryCacheFlashFromBlindAoe();
-
-                CacheMissingTrapProtos();
+                DisableBasedOnRunSettings dbrs = gates[i];
+                if (dbrs == null || dbrs.gameObject == null) continue;
+                if (IsIgnoredHazardGo(dbrs.gameObject)) continue;
+                if (!IsCachedHazardSetting(dbrs.disableIfSettingDisabled)) continue;
+                CacheHazardProto((int)dbrs.disableIfSettingDisabled, dbrs.gameObject);
             }
+            var spawners = Resources.FindObjectsOfTypeAll<PropSpawner>();
+            for (int i = 0; i < spawners.Length; i++) CachePropSpawner(spawners[i]);
+
+            TryCacheFlashFromBlindAoe();
+
+            CacheMissingTrapProtos();
 
             Log("Hazard proto scrape (" + reason + "): settings=" + _hazardProtos.Count + " (was " + settingsBefore +
                 "), trapProtos=" + _trapProtos.Count + " [" + string.Join(",", new List<string>(_trapProtos.Keys)) +
